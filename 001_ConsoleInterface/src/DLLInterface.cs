@@ -25,6 +25,37 @@ namespace ConsoleInterface
 
 		// PRIVATE
 
+		[DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+		private static extern IntPtr LoadLibraryW(string FileName);
+
+		[DllImport("kernel32.dll", CharSet = CharSet.Ansi, SetLastError = true, BestFitMapping = false)]
+		private static extern IntPtr GetProcAddress(IntPtr Module, string ProcName);
+
+		[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+		private unsafe delegate FConsoleSupport* GetConsoleSupportDelegate();
+
+		/// <summary>
+		/// Loads a platform's support module and returns its interface object, or null when the
+		/// module is missing or does not export GetConsoleSupport.
+		/// </summary>
+		private static unsafe FConsoleSupport* LoadPlatformDLL(string DllPath)
+		{
+			IntPtr Module = LoadLibraryW(DllPath);
+			if (Module == IntPtr.Zero)
+			{
+				return null;
+			}
+
+			IntPtr GetConsoleSupport = GetProcAddress(Module, "GetConsoleSupport");
+			if (GetConsoleSupport == IntPtr.Zero)
+			{
+				return null;
+			}
+
+			GetConsoleSupportDelegate GetSupport = (GetConsoleSupportDelegate)Marshal.GetDelegateForFunctionPointer(GetConsoleSupport, typeof(GetConsoleSupportDelegate));
+			return GetSupport();
+		}
+
 		private static void EnumeratingPlatformsUIThread(Object State)
 		{
 			// Runs on its own thread; the event passed in decides when the dialog closes.
@@ -63,6 +94,12 @@ namespace ConsoleInterface
 		/// </summary>
 		public static PlatformType LoadPlatforms(PlatformType PlatformsToLoad)
 		{
+			ManualResetEvent EnumeratingEvent = new ManualResetEvent(false);
+			Thread UIThread = new Thread(EnumeratingPlatformsUIThread);
+			UIThread.IsBackground = true;
+			UIThread.SetApartmentState(ApartmentState.STA);
+			UIThread.Start(EnumeratingEvent);
+
 			XmlReader TheFile = null;
 			XmlSerializer TheSerializer = null;
 			if (mSharedSettings == null)
@@ -147,6 +184,7 @@ namespace ConsoleInterface
 				}
 			}
 
+			EnumeratingEvent.Set();
 			return PlatformsToLoad;
 		}
 

@@ -123,6 +123,21 @@ namespace ConsoleInterface
             mType = PlatType;
             mConsoleSupport = Support;
             mTargets = new Dictionary<string, PlatformTarget>();
+
+            int NumTargets = Support->GetNumTargets();
+            for (int TargetIndex = 0; TargetIndex < NumTargets; TargetIndex++)
+            {
+                string TargetName = Support->GetTargetName(TargetIndex);
+                mTargets[TargetName] = new PlatformTarget(TargetName, Support->IsDefaultTarget(TargetIndex));
+            }
+        }
+
+        /// <summary>
+        /// Releases the native object when the platform was never disposed.
+        /// </summary>
+        ~Platform()
+        {
+            Dispose(false);
         }
 
         /// <summary>
@@ -149,6 +164,40 @@ namespace ConsoleInterface
         }
 
         /// <summary>
+        /// Adds to the TOC the files of each group that applies: one whose Platform is empty or
+        /// names this platform (Xenon standing for Xbox360), and, when a tag set is in use, whose
+        /// Tag is one of SyncTags.
+        /// </summary>
+        private void ProcessFileGroups(List<TOCInfo> TOC, FileGroup[] Groups, TOCSettings BuildSettings, Tag[] SyncTags, List<string> NotPlatforms, List<string> NotLanguages, string Language)
+        {
+            foreach (FileGroup Group in Groups)
+            {
+                if (!String.IsNullOrEmpty(Group.Platform) && !Group.Platform.Equals(Name, StringComparison.OrdinalIgnoreCase))
+                {
+                    if (Type != PlatformType.Xbox360 || !Group.Platform.Equals("Xenon", StringComparison.OrdinalIgnoreCase))
+                    {
+                        continue;
+                    }
+                }
+
+                if (SyncTags != null && Array.Find(SyncTags, CurrentTag => String.Equals(CurrentTag.Name, Group.Tag, StringComparison.OrdinalIgnoreCase)) == null)
+                {
+                    continue;
+                }
+
+                foreach (FileSet CurSet in Group.Files)
+                {
+                    // A bare pattern keeps the empty path, which TocIncludeFiles takes from the
+                    // parent of the current directory.
+                    string SourceFolder = "";
+                    string SourcePattern = "";
+                    GetPathAndPattern(CurSet.Path, ref SourceFolder, ref SourcePattern);
+                    TocIncludeFiles(TOC, BuildSettings, SourceFolder, SourcePattern, CurSet, Group, NotPlatforms, NotLanguages, Language);
+                }
+            }
+        }
+
+        /// <summary>
         /// Builds the TOC list.
         /// </summary>
         /// <param name="TOCName">The filename of the TOC.</param>
@@ -164,6 +213,7 @@ namespace ConsoleInterface
             }
 
             BuildSettings.WriteLine(Color.Black, "Generating {0}...", TOCName);
+            mDVDLayout = null;
 
             // Create the lists.
             List<TOCInfo> TOC = new List<TOCInfo>();
@@ -278,7 +328,7 @@ namespace ConsoleInterface
             string BasePath = Path.GetFullPath(".\\..");
             // Removing the absolute base path leaves a path that starts with a separator, so
             // "C:\Root\Game\a.bin" with base "C:\Root" becomes "..\Game\a.bin".
-            string ConsolePath = string.Concat("..", FullName.Replace(BasePath, ""));
+            string ConsolePath = string.Concat("..", FullName.Replace(BasePath, "")).Replace('/', '\\');
 
             foreach (TOCInfo Info in TOC)
             {
@@ -318,6 +368,37 @@ namespace ConsoleInterface
                 DateTime WriteTime = DateTime.UtcNow;
                 TOC.Add(new TOCInfo(ConsolePath, "0", WriteTime, 0, CompressedSize, StartSector, bIsForSync, bIsForTOC));
             }
+        }
+
+        /// <summary>
+        /// Returns the first sector of a file on the disc, from the disc layout named by
+        /// GameOptions.XGDFileRelativePath: an XML file whose File elements carry Name, the path
+        /// from the disc root such as "\Game\X.bin", and LBA. The layout is read once per TOC.
+        /// Without HasDVDLayout, or for a file the layout does not name, the sector is 0.
+        /// </summary>
+        private int TocFindStartSector(string Directory, string FileName, TOCSettings BuildSettings)
+        {
+            if (!BuildSettings.HasDVDLayout)
+            {
+                return 0;
+            }
+
+            string BasePath = Path.GetFullPath("..");
+            if (mDVDLayout == null)
+            {
+                mDVDLayout = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+                System.Xml.XmlDocument Layout = new System.Xml.XmlDocument();
+                Layout.Load(Path.Combine(BasePath, BuildSettings.GameOptions.XGDFileRelativePath));
+                foreach (System.Xml.XmlElement LayoutFile in Layout.GetElementsByTagName("File"))
+                {
+                    mDVDLayout[LayoutFile.GetAttribute("Name")] = int.Parse(LayoutFile.GetAttribute("LBA"));
+                }
+            }
+
+            string DiscPath = Path.Combine(Directory, FileName).Replace(BasePath, "").Replace('/', '\\');
+            int StartSector;
+            mDVDLayout.TryGetValue(DiscPath, out StartSector);
+            return StartSector;
         }
 
         /// <summary>
@@ -1405,6 +1486,90 @@ namespace ConsoleInterface
         }
 
         /// <summary>
+        /// Copies the TOC entries marked for sync to each target named in TargetsToSync, through
+        /// the platform's support module, rebooting each target first when bReboot is set. Each
+        /// destination is copied once. Returns false when any target failed.
+        /// </summary>
+        private unsafe bool TargetSync(TOCSettings BuildSettings, List<List<TOCInfo>> TOCList, bool bReboot, bool bNonInteractive)
+        {
+            bool bHasError = false;
+            // Kept referenced for the whole call, because the module calls it from native code.
+            WriteLineNativeDelegate WriteLine = new WriteLineNativeDelegate(BuildSettings.WriteLine);
+
+            BuildSettings.WriteLine(Color.Green, "[SYNCING WITH TARGETS STARTED]");
+            foreach (string TargetName in BuildSettings.TargetsToSync)
+            {
+                PlatformTarget Target;
+                if (!mTargets.TryGetValue(TargetName, out Target))
+                {
+                    BuildSettings.WriteLine(Color.Red, "Error: Unknown target '{0}' for platform {1}", TargetName, Name);
+                    bHasError = true;
+                    continue;
+                }
+
+                if (bReboot && !ConsoleSupport->RebootTarget(Target.Name))
+                {
+                    BuildSettings.WriteLine(Color.Red, "Error: Failed to reboot target '{0}'", Target.Name);
+                    bHasError = true;
+                    continue;
+                }
+
+                Dictionary<string, string> WroteToPaths = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                foreach (List<TOCInfo> TOC in TOCList)
+                {
+                    foreach (TOCInfo Info in TOC)
+                    {
+                        string ActualConsolePath = Info.FileName;
+                        if (!Info.bIsForSync)
+                        {
+                            continue;
+                        }
+
+                        if (ActualConsolePath.StartsWith(@"..\"))
+                        {
+                            ActualConsolePath = ActualConsolePath.Substring(3);
+                        }
+
+                        string DestPath = string.Format(@"{0}\{1}", BuildSettings.TargetBaseDirectory, ActualConsolePath);
+                        if (!WroteToPaths.ContainsKey(DestPath))
+                        {
+                            WroteToPaths[DestPath] = DestPath;
+                            if (!ConsoleSupport->CopyFileToTarget(Target.Name, Info.FileName, DestPath, bNonInteractive, WriteLine))
+                            {
+                                bHasError = true;
+                            }
+                        }
+                    }
+                }
+            }
+
+            GC.KeepAlive(WriteLine);
+            BuildSettings.WriteLine(Color.Green, "[SYNCING WITH TARGETS FINISHED]");
+            return !bHasError;
+        }
+
+        /// <summary>
+        /// Releases the native object and empties the targets.
+        /// </summary>
+        private void PerformObjectCleanup()
+        {
+            PerformObjectFinalizerCleanup();
+            mTargets.Clear();
+        }
+
+        /// <summary>
+        /// Releases only the native object, as the finalizer may touch no other object.
+        /// </summary>
+        private unsafe void PerformObjectFinalizerCleanup()
+        {
+            if (mConsoleSupport != null)
+            {
+                mConsoleSupport->Destroy();
+                mConsoleSupport = null;
+            }
+        }
+
+        /// <summary>
         /// Cleans up the resources of this object.
         /// </summary>
         /// <param name="bFromDispose">True if called from <see cref="Dispose()"/>, false if called from the finalizer.</param>
@@ -1483,5 +1648,11 @@ namespace ConsoleInterface
         /// The hardware platform associated with this object.
         /// </summary>
         private PlatformType mType;
+
+        /// <summary>
+        /// The first sector of each file on the disc, keyed by its path from the disc root; read
+        /// once per TOC by <see cref="TocFindStartSector"/>.
+        /// </summary>
+        private Dictionary<string, int> mDVDLayout;
     }
 }

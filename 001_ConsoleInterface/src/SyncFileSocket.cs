@@ -67,6 +67,17 @@ namespace ConsoleInterface
 			}
 		}
 
+		/// <summary>
+		/// Runs the first NumBytes bytes of TheBuffer through the table CRC of InitializeCRCTable.
+		/// </summary>
+		protected static void CalcCRC(Buffer TheBuffer, int NumBytes, ref uint CRC)
+		{
+			for( int Index=0; Index<NumBytes; Index++ )
+			{
+				CRC	= (CRC << 8) ^ mCRCTable[(CRC >> 24) ^ TheBuffer.Array[TheBuffer.Offset + Index]];
+			}
+		}
+
 		public bool Connect(string Host, TOCSettings BuildSettings)
 		{
 			if (Host == null)
