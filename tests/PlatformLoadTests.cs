@@ -25,6 +25,7 @@ namespace ConsoleInterface.Tests
 			Loader.Join();
 
 			Assert.NotNull(Dialog);
+			Assert.True(Dialog.IsDisposed);
 			Assert.Equal(PlatformType.PC | PlatformType.Xbox360, Loaded);
 			Assert.True(DLLInterface.HasPlatform(PlatformType.Xbox360));
 			Assert.False(DLLInterface.HasPlatform(PlatformType.PS3));
@@ -34,12 +35,6 @@ namespace ConsoleInterface.Tests
 			Assert.Equal(new[] { "KitOne", "KitTwo" }, Xenon.Targets.Select(Target => Target.Name).OrderBy(Name => Name).ToArray());
 			Assert.Equal("KitOne", Xenon.DefaultTarget.Name);
 			Assert.Empty(Workspace.Load(PlatformType.PC).Targets);
-
-			while (DateTime.UtcNow < Deadline && !Dialog.IsDisposed)
-			{
-				Thread.Sleep(10);
-			}
-			Assert.True(Dialog.IsDisposed);
 		}
 	}
 }

@@ -18,7 +18,6 @@ namespace ConsoleInterface.Tests
 	{
 		public static readonly string Root;
 		public static readonly string StubBin;
-		public static readonly List<string> Output = new List<string>();
 
 		public const string CookerSync = @"<?xml version=""1.0""?>
 <SharedSettings>
@@ -75,22 +74,25 @@ namespace ConsoleInterface.Tests
 		}
 
 		/// <summary>
-		/// Loads the platform from the working folder's module.
+		/// Gets the platform, loading it from the working folder's module when it is not loaded yet.
 		/// </summary>
 		public static Platform Load(PlatformType Type)
 		{
 			Platform Result = null;
-			DLLInterface.LoadPlatforms(Type);
-			Assert.True(DLLInterface.TryGetPlatform(Type, ref Result));
+			if (!DLLInterface.TryGetPlatform(Type, ref Result))
+			{
+				DLLInterface.LoadPlatforms(Type);
+				Assert.True(DLLInterface.TryGetPlatform(Type, ref Result));
+			}
 			return Result;
 		}
 
 		/// <summary>
-		/// Settings for a game folder Root\GameName, with the output collected in Output.
+		/// Settings for a game folder Root\GameName, with each output line added to Output when given.
 		/// </summary>
-		public static TOCSettings Settings(string GameName)
+		public static TOCSettings Settings(string GameName, List<string> Output = null)
 		{
-			TOCSettings Settings = new TOCSettings((Sender, Args) => { lock (Output) { Output.Add(Args.Message.TrimEnd()); } });
+			TOCSettings Settings = new TOCSettings((Sender, Args) => { if (Output != null) { lock (Output) { Output.Add(Args.Message.TrimEnd()); } } });
 			Settings.GameName = GameName;
 			return Settings;
 		}

@@ -184,7 +184,9 @@ namespace ConsoleInterface
 				}
 			}
 
+			// The dialog is gone before this returns, so no two dialogs are ever open at once.
 			EnumeratingEvent.Set();
+			UIThread.Join();
 			return PlatformsToLoad;
 		}
 

@@ -114,8 +114,9 @@ namespace ConsoleInterface
 		{
 			if (mSocket != null && mSocket.Connected)
 			{
-				// Blocking send; a short count is reported as failure.
-				return (mSocket.Send(Bytes) == Bytes.Length ? true : false);
+				// Blocking send; a short count is reported as failure. It goes through the same queue
+				// as SendBytesAsync, so it cannot overtake chunks still queued there.
+				return (mSocket.EndSend(mSocket.BeginSend(Bytes, 0, Bytes.Length, SocketFlags.None, null, null)) == Bytes.Length ? true : false);
 			}
 			return false;
 		}

@@ -35,7 +35,7 @@ namespace ConsoleInterface
             {
                 // The default target directory is the name of the working directory's parent. For
                 // example, C:\Dev\UE3\Binaries gives "UE3".
-                string CurrentDir = System.IO.Path.GetFullPath(@"..");
+                string CurrentDir = System.IO.Path.GetFullPath(@"..").Replace('/', '\\');
                 // Trimming keeps a trailing separator from making the last segment empty.
                 CurrentDir = CurrentDir.TrimEnd('\\');
                 int LastSlashIdx = CurrentDir.LastIndexOf('\\');
