@@ -10,3 +10,5 @@ g++ -shared -fPIC -O2 -o bin/Windows/WindowsTools.dll ConsoleSupport.cpp -ldl
 cp bin/Windows/WindowsTools.dll bin/Xenon/XeTools.dll
 cp bin/Windows/WindowsTools.dll bin/PS3/PS3Tools.dll
 mcs -nologo -out:bin/SyncHost.exe SyncHost.cs
+gcc -shared -fPIC -O2 -o bin/dbghelp.dll dbghelp.c
+cp ppu-lv2-addr2line bin/ppu-lv2-addr2line

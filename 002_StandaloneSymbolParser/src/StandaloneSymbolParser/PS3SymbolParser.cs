@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 
 namespace StandaloneSymbolParser
 {
@@ -14,6 +15,52 @@ namespace StandaloneSymbolParser
             // Resets the helper but keeps the wrapper, so symbols can be loaded again on the same
             // instance.
             Module1.Reset(CmdLineProcess);
+        }
+
+        /// <summary>
+        /// Starts the SDK's ppu-lv2-addr2line, found on PATH, on the executable. Returns false when
+        /// the executable does not exist or the helper cannot start.
+        /// </summary>
+        public override unsafe bool LoadSymbols(string ExePath)
+        {
+            if (!File.Exists(ExePath))
+            {
+                return false;
+            }
+
+            if (CmdLineProcess == null)
+            {
+                CmdLineProcess = Module1.Create();
+            }
+
+            return Module1.Start(CmdLineProcess, "ppu-lv2-addr2line", string.Format("-f -C -e \"{0}\"", ExePath));
+        }
+
+        /// <summary>
+        /// Asks the helper about one address; it answers with a function line and a "file:line"
+        /// line, "??" standing for what it does not know.
+        /// </summary>
+        public override unsafe bool ResolveAddressToSymboInfo(uint Address, ref string OutFileName, ref string OutFunction, ref int OutLineNumber)
+        {
+            if (!Module1.WriteLine(CmdLineProcess, string.Format("0x{0:x}", Address)))
+            {
+                return false;
+            }
+
+            string Function = Module1.ReadLine(CmdLineProcess);
+            string FileAndLine = Module1.ReadLine(CmdLineProcess);
+            if (Function == null || FileAndLine == null || Function == "??" || FileAndLine.StartsWith("??"))
+            {
+                return false;
+            }
+
+            // "file:line", perhaps followed by " (discriminator N)".
+            int Colon = FileAndLine.LastIndexOf(':');
+            string LineNumber = FileAndLine.Substring(Colon + 1).Split(' ')[0];
+            OutFunction = Function;
+            OutFileName = FileAndLine.Substring(0, Colon);
+            int.TryParse(LineNumber, out OutLineNumber);
+            return true;
         }
         #region IDisposable Members
 
