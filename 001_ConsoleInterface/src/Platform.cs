@@ -1519,12 +1519,12 @@ namespace ConsoleInterface
                 {
                     foreach (TOCInfo Info in TOC)
                     {
-                        string ActualConsolePath = Info.FileName;
                         if (!Info.bIsForSync)
                         {
                             continue;
                         }
 
+                        string ActualConsolePath = Info.FileName;
                         if (ActualConsolePath.StartsWith(@"..\"))
                         {
                             ActualConsolePath = ActualConsolePath.Substring(3);
