@@ -1,14 +1,15 @@
 // Stand-in for the remote sync host that ConsoleInterface's SyncFileSocket talks to on port 21408.
 // Started as "mono SyncHost.exe <folder>", where <folder> stands for \\<host>\<share>; it listens on
-// the loopback address only. It writes each FILE under the ROOT path inside that folder, checks the
-// CRC sent after each file against the bytes received, and answers GETBADCRCS with the names whose
-// CRC did not match.
+// the loopback address only and serves each connection on a thread of its own. It writes each FILE
+// under the ROOT path inside that folder, checks the CRC sent after each file against the bytes
+// received, and answers GETBADCRCS with the names whose CRC did not match.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 
 class SyncHost
 {
@@ -31,19 +32,23 @@ class SyncHost
 		Console.WriteLine("Listening on port 21408, share folder {0}", Args[0]);
 		while (true)
 		{
-			using (TcpClient Client = Listener.AcceptTcpClient())
+			TcpClient Client = Listener.AcceptTcpClient();
+			new Thread(() =>
 			{
-				try
+				using (Client)
 				{
-					Serve(Client.GetStream(), Args[0]);
+					try
+					{
+						Serve(Client.GetStream(), Args[0]);
+					}
+					catch (EndOfStreamException)
+					{
+					}
+					catch (IOException)
+					{
+					}
 				}
-				catch (EndOfStreamException)
-				{
-				}
-				catch (IOException)
-				{
-				}
-			}
+			}).Start();
 		}
 	}
 
@@ -55,8 +60,9 @@ class SyncHost
 
 	static void WriteString(BinaryWriter Writer, string Value)
 	{
-		Writer.Write(Value.Length);
-		Writer.Write(Encoding.UTF8.GetBytes(Value));
+		byte[] Bytes = Encoding.UTF8.GetBytes(Value);
+		Writer.Write(Bytes.Length);
+		Writer.Write(Bytes);
 	}
 
 	static void Serve(NetworkStream Stream, string ShareFolder)
@@ -89,8 +95,12 @@ class SyncHost
 
 				string RelativeName = Name.StartsWith("..\\") ? Name.Substring(3) : Name;
 				string DestPath = Path.Combine(Root, RelativeName.Replace('\\', '/'));
-				Directory.CreateDirectory(Path.GetDirectoryName(DestPath));
-				File.WriteAllBytes(DestPath, Bytes);
+				// Connections to two shares of this host write the same folder, one at a time.
+				lock (CRCTable)
+				{
+					Directory.CreateDirectory(Path.GetDirectoryName(DestPath));
+					File.WriteAllBytes(DestPath, Bytes);
+				}
 				Console.WriteLine("FILE {0} {1} bytes, CRC {2}", DestPath, Size, CRC == SentCRC ? "ok" : "MISMATCH");
 				if (CRC != SentCRC)
 				{

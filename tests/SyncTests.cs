@@ -2,6 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
 using Xunit;
 
 namespace ConsoleInterface.Tests
@@ -15,6 +18,27 @@ namespace ConsoleInterface.Tests
 			TOCSettings Settings = Workspace.Settings(GameName, Output);
 			Settings.Languages = new[] { "INT" };
 			return Settings;
+		}
+
+		/// <summary>
+		/// A listener on the sync port, for a test that plays the host itself.
+		/// </summary>
+		private static TcpListener Listen()
+		{
+			TcpListener Listener = new TcpListener(IPAddress.Loopback, 21408);
+			Listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+			Listener.Start();
+			return Listener;
+		}
+
+		/// <summary>
+		/// Accepts a connection that ends with a reset, so the port is free again at once.
+		/// </summary>
+		private static TcpClient Accept(TcpListener Listener)
+		{
+			TcpClient Client = Listener.AcceptTcpClient();
+			Client.LingerState = new LingerOption(true, 0);
+			return Client;
 		}
 
 		[Fact]
@@ -42,6 +66,26 @@ namespace ConsoleInterface.Tests
 			Settings.Force = true;
 			Assert.True(PC.TargetSync(Settings, false, true));
 			Assert.Contains(Output, Line => Line.StartsWith("Copying") && Line.Contains("A.bin"));
+		}
+
+		[Fact]
+		public void FolderSyncGoesOnWhenARetriedCopySucceeds()
+		{
+			string Destination = Path.Combine(Workspace.Root, "RetryDest");
+			string Blocker = Path.Combine(Destination, Path.GetFileName(Workspace.Root), "RetryGame/Content");
+			Directory.CreateDirectory(Path.GetDirectoryName(Blocker));
+			File.WriteAllText(Blocker, "");
+			Workspace.AddFile("RetryGame", "Content/A.bin", "alpha");
+			// A file stands where the copy's folder goes, and is gone when the retry comes a minute later.
+			TOCSettings Settings = new TOCSettings((Sender, Args) => { if (Args.Message.Contains("NETWORK WRITE ERROR")) { File.Delete(Blocker); } });
+			Settings.GameName = "RetryGame";
+			Settings.Languages = new[] { "INT" };
+			Settings.DestinationPaths.Add(Destination);
+			Settings.ComputeCRC = true;
+			Settings.VerifyCopy = true;
+
+			Assert.True(Workspace.Load(PlatformType.PC).TargetSync(Settings, false, true));
+			Assert.Equal("alpha", File.ReadAllText(Path.Combine(Blocker, "A.bin")));
 		}
 
 		[Fact]
@@ -82,10 +126,10 @@ namespace ConsoleInterface.Tests
 		}
 	
 		[Fact]
-		public void HostSyncSendsEveryFileToTheRemoteHost()
+		public void HostSyncSendsEveryFileOnceToEachRemoteHost()
 		{
 			string Share = Path.Combine(Workspace.Root, "Share");
-			string UncShare = @"\\localhost\" + Path.GetFileName(Workspace.Root);
+			string[] UncShares = { @"\\localhost\" + Path.GetFileName(Workspace.Root), @"\\localhost\" + Path.GetFileName(Workspace.Root) + "B" };
 			Directory.CreateDirectory(Share);
 			System.Diagnostics.ProcessStartInfo Start = new System.Diagnostics.ProcessStartInfo("mono", string.Format("\"{0}\" \"{1}\"", Path.Combine(Workspace.StubBin, "SyncHost.exe"), Share));
 			Start.UseShellExecute = false;
@@ -98,22 +142,89 @@ namespace ConsoleInterface.Tests
 					List<string> Output = new List<string>();
 					TOCSettings Settings = SyncSettings("HostGame", Output);
 					string Big = Workspace.AddFile("HostGame", "Content/Big.bin", string.Join(",", Enumerable.Range(0, 60000)));
+					Workspace.AddFile("HostGame", "Content/Café.bin", "café");
 					Settings.SyncToHost = true;
-					Settings.DestinationPaths.Add(UncShare);
+					Settings.DestinationPaths.AddRange(UncShares);
 
 					Assert.True(Workspace.Load(PlatformType.PC).TargetSync(Settings, false, true));
-					Assert.Contains(string.Format("Connected to remote host '{0}\\'", UncShare), Output);
+					Assert.Contains(string.Format("Connected to remote host '{0}\\'", UncShares[1]), Output);
 					Assert.DoesNotContain("[CRC MISMATCHED FILES]", Output);
 					string Received = Path.Combine(Share, Path.GetFileName(Workspace.Root), "HostGame/Content");
 					Assert.Equal("bravo", File.ReadAllText(Path.Combine(Received, "B.bin")));
+					Assert.Equal("café", File.ReadAllText(Path.Combine(Received, "Café.bin")));
 					Assert.Equal(File.ReadAllBytes(Big), File.ReadAllBytes(Path.Combine(Received, "Big.bin")));
 				}
 				finally
 				{
 					Host.Kill();
+					Host.WaitForExit();
 					// Under Mono the UNC path is a local folder, which PcInit creates.
-					Directory.Delete(UncShare, true);
+					Array.ForEach(UncShares, UncShare => Directory.Delete(UncShare, true));
 				}
+				// Both hosts write into the one share folder, each file once.
+				Assert.Equal(2, Host.StandardOutput.ReadToEnd().Split('\n').Count(Line => Line.Contains("/HostGame/Content/B.bin ")));
+			}
+		}
+
+		[Fact]
+		public void StringsCrossTheConnectionAsTheirUtf8Bytes()
+		{
+			TcpListener Listener = Listen();
+			try
+			{
+				SyncFileSocket Socket = new SyncFileSocket();
+				Assert.True(Socket.Connect("localhost", Workspace.Settings("StringGame")));
+				using (TcpClient Peer = Accept(Listener))
+				{
+					// The peer sends the string back as it read it.
+					Assert.True(Socket.SendString("Café"));
+					BinaryReader Reader = new BinaryReader(Peer.GetStream());
+					byte[] Bytes = Reader.ReadBytes(Reader.ReadInt32());
+					Peer.GetStream().Write(BitConverter.GetBytes(Bytes.Length), 0, 4);
+					Peer.GetStream().Write(Bytes, 0, Bytes.Length);
+
+					string Echo = null;
+					Assert.True(Socket.ReceiveString(ref Echo));
+					Assert.Equal("Café", Echo);
+				}
+			}
+			finally
+			{
+				Listener.Stop();
+			}
+		}
+
+		[Fact]
+		public void HostSyncFailsWhenTheHostIsLostMidFile()
+		{
+			List<string> Output = new List<string>();
+			TOCSettings Settings = SyncSettings("LostGame", Output);
+			Workspace.AddFile("LostGame", "Content/Huge.bin", new string('x', 8 << 20));
+			string UncShare = @"\\localhost\" + Path.GetFileName(Workspace.Root) + "Lost";
+			Settings.SyncToHost = true;
+			Settings.DestinationPaths.Add(UncShare);
+			TcpListener Listener = Listen();
+			// The host reads the root folder and then drops the connection.
+			Thread Host = new Thread(() =>
+			{
+				using (TcpClient Client = Accept(Listener))
+				{
+					BinaryReader Reader = new BinaryReader(Client.GetStream());
+					Reader.ReadBytes(Reader.ReadInt32());
+					Reader.ReadBytes(Reader.ReadInt32());
+				}
+			});
+			Host.Start();
+			try
+			{
+				Assert.False(Workspace.Load(PlatformType.PC).TargetSync(Settings, false, true));
+				Assert.Contains(Output, Line => Line.StartsWith("Error: "));
+			}
+			finally
+			{
+				Host.Join();
+				Listener.Stop();
+				Directory.Delete(UncShare, true);
 			}
 		}
 	}

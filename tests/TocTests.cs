@@ -90,7 +90,7 @@ namespace ConsoleInterface.Tests
 		[Fact]
 		public void FiltersMatchWildcardPiecesInOrderIgnoringCase()
 		{
-			string[] Files = { "Map_SF.xxx", "map_sf.", "Keep_SF", "Exact.bin", "exact.BIN.bak", "AxBxC.bin", "CxBxA.bin", "Note.tmp.bin", "Plain.bin" };
+			string[] Files = { "Map_SF.xxx", "map_sf.", "Keep_SF", "Exact.bin", "exact.BIN.bak", "AxBxC.bin", "CxBxA.bin", "XAxBxC.bin", "Note.tmp.bin", "Plain.bin" };
 			foreach (string Name in Files)
 			{
 				Workspace.AddFile("FilterGame", "Data/" + Name, Name);
@@ -104,6 +104,7 @@ namespace ConsoleInterface.Tests
 				@"..\FilterGame\Data\Keep_SF",
 				@"..\FilterGame\Data\Note.tmp.bin",
 				@"..\FilterGame\Data\Plain.bin",
+				@"..\FilterGame\Data\XAxBxC.bin",
 				@"..\FilterGame\Data\exact.BIN.bak",
 				@"..\FilterGame\PCTOC.txt",
 			}, Names(Workspace.Load(PlatformType.PC).GenerateTOC("CoreOnly", Settings, "INT")));

@@ -118,6 +118,10 @@ namespace ConsoleInterface
 					string Out = Ex.ToString();
 					Console.WriteLine(Out);
 					Debug.WriteLine(Out);
+					if (TheFile != null)
+					{
+						TheFile.Close();
+					}
 					// A missing or malformed file falls back to empty settings, so platform
 					// loading still goes on.
 					mSharedSettings = new SharedSettings();

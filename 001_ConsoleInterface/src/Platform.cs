@@ -768,7 +768,7 @@ namespace ConsoleInterface
         /// <summary>
         /// Rewrites the TOC from scratch. The read-only attribute is cleared first so that
         /// File.Delete succeeds on a locked-down file. Entries not marked for the TOC are left out.
-        /// Errors are printed and not rethrown.
+        /// Errors are printed and rethrown, so no caller goes on without the TOC.
         /// </summary>
         private void TocWrite(List<TOCInfo> TOC, string TOCPath)
         {
@@ -812,6 +812,7 @@ namespace ConsoleInterface
                 string ExceptionString = Ex.ToString();
                 Console.WriteLine(ExceptionString);
                 System.Diagnostics.Debug.WriteLine(ExceptionString);
+                throw;
             }
         }
 
@@ -941,32 +942,42 @@ namespace ConsoleInterface
                             BuildSettings.WriteLine(Color.Orange, "Could not connect to remote host '{0}'", CurrentPath);
                         }
                     }
+                }
 
-                    // Sync files.
-                    foreach (List<TOCInfo> TOC in TOCList)
+                // Sync files, once to all the hosts.
+                foreach (List<TOCInfo> TOC in TOCList)
+                {
+                    if (!SyncFileSocket.SyncFiles(TOC, RemoteHosts.ToArray()))
                     {
-                        SyncFileSocket.SyncFiles(TOC, RemoteHosts.ToArray());
+                        // The hosts wait for the rest of a file, so they cannot be asked for results.
+                        BuildSettings.WriteLine(Color.Red, "Error: Failed to send the files to the remote hosts.");
+                        return false;
                     }
+                }
 
-                    // Read back the results.
-                    foreach (SyncFileSocket RemoteSocket in RemoteHosts)
+                // Read back the results.
+                foreach (SyncFileSocket RemoteSocket in RemoteHosts)
+                {
+                    // After the files are sent, each host returns a count followed by that
+                    // many names of files whose checksums did not match.
+                    RemoteSocket.SendString("GETBADCRCS");
+
+                    int MismatchedFilesCount = 0;
+                    string Nameee = null;
+                    if (RemoteSocket.ReceiveInt32(ref MismatchedFilesCount))
                     {
-                        // After the files are sent, each host returns a count followed by that
-                        // many names of files whose checksums did not match.
-                        RemoteSocket.SendString("GETBADCRCS");
-
-                        int MismatchedFilesCount = 0;
-                        string Nameee = null;
-                        if (RemoteSocket.ReceiveInt32(ref MismatchedFilesCount))
+                        for (int i = 0; i < MismatchedFilesCount; i++)
                         {
-                            for (int i = 0; i < MismatchedFilesCount; i++)
+                            if (RemoteSocket.ReceiveString(ref Nameee))
                             {
-                                if (RemoteSocket.ReceiveString(ref Nameee))
-                                {
-                                    CRCMismatchedFiles.Add(Nameee);
-                                }
+                                CRCMismatchedFiles.Add(Nameee);
                             }
                         }
+                    }
+                    else
+                    {
+                        // A connection lost during the sync gives no answer.
+                        CRCMismatchedFiles.Add("Error: No answer from a remote host");
                     }
                 }
             }
@@ -1076,7 +1087,7 @@ namespace ConsoleInterface
         /// <summary>
         /// Copies one file, retrying up to 10 times with a minute between tries, then optionally
         /// checks the copy against SrcCRC. A checksum of "0" means none is available. Returns false
-        /// only when a write failed, and problems found while checking are added to
+        /// only when every try to write failed, and problems found while checking are added to
         /// CRCMismatchedFiles.
         /// </summary>
         private bool PcCopyFile(TOCSettings BuildSettings, List<string> CRCMismatchedFiles, string SourcePath, string DestPath, string SrcCRC)
@@ -1105,6 +1116,7 @@ namespace ConsoleInterface
                     if (WriteRetries == RETRIES)
                     {
                         BuildSettings.WriteLine(Color.Red, "==> NETWORK WRITE ERROR: Failed to copy '{0}' after {1} retries {2} seconds apart.", InfoFile.Name, WriteRetries.ToString(), (RETRY_WAIT_MS / 1000).ToString());
+                        bWriteSuccess = false;
                         break;
                     }
 
@@ -1129,9 +1141,6 @@ namespace ConsoleInterface
                     }
                     catch (Exception Ex)
                     {
-                        // This stays false even if a later retry succeeds, so a file that needed
-                        // any retry is not checked and makes the sync stop.
-                        bWriteSuccess = false;
                         WriteRetries++;
 
                         string Reason = "Unspecified";
@@ -1165,8 +1174,7 @@ namespace ConsoleInterface
             {
                 DestFile.Refresh();
                 int ReadRetries = 0;
-                // These existence checks do not wait between tries, despite what the error message
-                // says.
+                // A copy that is not there yet is looked for again, RETRY_WAIT_MS apart.
                 while (ReadRetries < RETRIES)
                 {
                     if (DestFile.Exists == true)
@@ -1179,6 +1187,8 @@ namespace ConsoleInterface
                     {
                         BuildSettings.WriteLine(Color.Orange, "=> NETWORK READ ERROR\r\n");
                     }
+                    Thread.Sleep(RETRY_WAIT_MS);
+                    DestFile.Refresh();
                 }
 
                 if (ReadRetries == RETRIES)
@@ -1235,7 +1245,8 @@ namespace ConsoleInterface
         /// <summary>
         /// Matches a file name against a filter in which '*' stands for any run of characters,
         /// ignoring case. A filter without '*' must equal the whole name. Each piece between stars
-        /// is searched left to right, each piece starting after the one before it. Example:
+        /// is searched left to right, each piece starting after the one before it; the first piece
+        /// must start the name and the last end it, unless a '*' stands before or after it. Example:
         /// "*_SF.*" splits into "", "_SF.", "" and matches "Map_SF.xxx".
         /// </summary>
         private bool FilterFileName(string FileName, string Filter)
@@ -1310,6 +1321,11 @@ namespace ConsoleInterface
                         j += FilterInfo[CurrentCount].Length - 1;
                         CurrentCount++;
                     }
+                    else if (CurrentCount == 0)
+                    {
+                        // Without a leading '*', the first piece must match at the start.
+                        break;
+                    }
 
                     j++;
                     if (j >= FileName.Length)
@@ -1322,9 +1338,9 @@ namespace ConsoleInterface
             // Check if we parsed all the info.
             if (CurrentCount == MaxFilterInfo)
             {
-                // Once every piece is found, the name must be used up exactly, unless the filter
-                // ended with '*'.
-                if (bExactMatchEnd || j == FileName.Length)
+                // Once every piece is found, the name must end with the last piece, unless the
+                // filter ended with '*'. Its last place is never before the one found.
+                if (bExactMatchEnd || FileName.EndsWith(FilterInfo[MaxFilterInfo - 1], StringComparison.OrdinalIgnoreCase))
                 {
                     bMatched = true;
                 }

@@ -106,6 +106,11 @@ namespace ConsoleInterface
 				// Errors are reported to the build output and returned as false instead of thrown.
 				BuildSettings.WriteLine(Color.Red, Ex.ToString());
 				bResult = false;
+				if (mSocket != null)
+				{
+					// The caller drops this object, and nothing was sent on the socket yet.
+					mSocket.Close();
+				}
 			}
 			return bResult;
 		}
@@ -150,14 +155,15 @@ namespace ConsoleInterface
 			{
 				throw new ArgumentNullException("Value");
 			}
-			// The length prefix is the string's character count, sent ahead of the UTF-8 bytes.
-			int Length = Value.Length;
+			// The length prefix is the byte count of the UTF-8 string sent after it.
+			byte[] StringBytes = Encoding.UTF8.GetBytes(Value);
+			int Length = StringBytes.Length;
 
 			if (!SendBytes(BitConverter.GetBytes(Length)))
 			{
 				return false;
 			}
-			return SendBytes(Encoding.UTF8.GetBytes(Value));	// Send the actual string.
+			return SendBytes(StringBytes);	// Send the actual string.
 		}
 		#endregion
 
@@ -233,7 +239,6 @@ namespace ConsoleInterface
 						Received.Write(Chunk, 0, ChunkSize);
 						Remaining -= ChunkSize;
 					}
-					Received.WriteByte(0x00);
 					if (bResult)
 					{
 						OutValue = Encoding.UTF8.GetString(Received.ToArray());
@@ -246,10 +251,11 @@ namespace ConsoleInterface
 
 		/// <summary>
 		/// Per-file wire order: "FILE", name, size, the file bytes, then the CRC. Each chunk goes
-		/// to every connection from one shared buffer. An exception ends that file and moves on to
-		/// the next.
+		/// to every connection from one shared buffer. A file that cannot be opened is skipped, as
+		/// nothing of it is sent. An exception once it is open ends the sync and returns false, as
+		/// the connections then wait for bytes that never come.
 		/// </summary>
-		public static void SyncFiles(List<TOCInfo> TOC, SyncFileSocket[] Connections)
+		public static bool SyncFiles(List<TOCInfo> TOC, SyncFileSocket[] Connections)
 		{
 			Buffer TransmitBuffer = null;
 			uint CurrentCRC;
@@ -259,9 +265,10 @@ namespace ConsoleInterface
 				InitializeCRCTable();
 				foreach (TOCInfo Iter in TOC)
 				{
+					FileStream Reader = null;
 					try
 					{
-						FileStream Reader = new FileStream(Iter.FileName, FileMode.Open, FileAccess.Read);
+						Reader = new FileStream(Iter.FileName, FileMode.Open, FileAccess.Read);
 						int BytesLeft = (int)Reader.Length;
 						CurrentCRC = 0x00000000;
 
@@ -283,6 +290,7 @@ namespace ConsoleInterface
 							// A zero read ends this file before BytesLeft reaches zero.
 							if (NumRead == 0)
 							{
+								mBufferPoolMgr.ReturnBuffer(TransmitBuffer);
 								break;
 							}
 							BytesLeft -= NumRead;
@@ -291,11 +299,22 @@ namespace ConsoleInterface
 								// Updated before the sends, so the CRC covers exactly the bytes
 								// queued.
 								CalcCRC(TransmitBuffer, NumRead, ref CurrentCRC);
+								// This loop holds a reference too, so a send that completes early
+								// cannot return the buffer before every connection has queued it.
+								TransmitBuffer.AddRef();
 								foreach (SyncFileSocket Connection in Connections)
 								{
 									// One reference per connection; each OnSend releases one.
 									TransmitBuffer.AddRef();
-									Connection.SendBytesAsync(TransmitBuffer, NumRead);
+									if (!Connection.SendBytesAsync(TransmitBuffer, NumRead))
+									{
+										// Nothing was queued, so no OnSend releases it.
+										TransmitBuffer.Release();
+									}
+								}
+								if (TransmitBuffer.Release() == 0)
+								{
+									mBufferPoolMgr.ReturnBuffer(TransmitBuffer);
 								}
 							}
 						}
@@ -308,9 +327,15 @@ namespace ConsoleInterface
 					}
 					catch (Exception)
 					{
+						if (Reader != null)
+						{
+							Reader.Close();
+							return false;
+						}
 					}
 				}
 			}
+			return true;
 		}
 
 	}
