@@ -5,7 +5,7 @@ namespace StandaloneSymbolParser
 {
     /// <summary>
     /// Native wrapper of a command-line helper process that answers requests a line at a time.
-    /// It lives in unmanaged memory and is handled through the functions of <see cref="Module1"/>.
+    /// It lives in unmanaged memory and is handled through the functions of <see cref="GlobalFunctions"/>.
     /// </summary>
     [StructLayout(LayoutKind.Sequential)]
     internal struct FCommandLineWrapper

@@ -14,7 +14,7 @@ namespace StandaloneSymbolParser
         {
             // Resets the helper but keeps the wrapper, so symbols can be loaded again on the same
             // instance.
-            Module1.Reset(CmdLineProcess);
+            GlobalFunctions.Reset(CmdLineProcess);
         }
 
         /// <summary>
@@ -30,10 +30,10 @@ namespace StandaloneSymbolParser
 
             if (CmdLineProcess == null)
             {
-                CmdLineProcess = Module1.Create();
+                CmdLineProcess = GlobalFunctions.Create();
             }
 
-            return Module1.Start(CmdLineProcess, "ppu-lv2-addr2line", string.Format("-f -C -e \"{0}\"", ExePath));
+            return GlobalFunctions.Start(CmdLineProcess, "ppu-lv2-addr2line", string.Format("-f -C -e \"{0}\"", ExePath));
         }
 
         /// <summary>
@@ -42,13 +42,13 @@ namespace StandaloneSymbolParser
         /// </summary>
         public override unsafe bool ResolveAddressToSymboInfo(uint Address, ref string OutFileName, ref string OutFunction, ref int OutLineNumber)
         {
-            if (!Module1.WriteLine(CmdLineProcess, string.Format("0x{0:x}", Address)))
+            if (!GlobalFunctions.WriteLine(CmdLineProcess, string.Format("0x{0:x}", Address)))
             {
                 return false;
             }
 
-            string Function = Module1.ReadLine(CmdLineProcess);
-            string FileAndLine = Module1.ReadLine(CmdLineProcess);
+            string Function = GlobalFunctions.ReadLine(CmdLineProcess);
+            string FileAndLine = GlobalFunctions.ReadLine(CmdLineProcess);
             if (Function == null || FileAndLine == null || Function == "??" || FileAndLine.StartsWith("??"))
             {
                 return false;
@@ -71,8 +71,8 @@ namespace StandaloneSymbolParser
             {
                 // Reset runs before delete so the helper is shut down while the wrapper is still
                 // valid.
-                Module1.Reset(temp);
-                Module1.delete(temp);
+                GlobalFunctions.Reset(temp);
+                GlobalFunctions.delete(temp);
                 CmdLineProcess = null;
             }
         }
@@ -82,8 +82,8 @@ namespace StandaloneSymbolParser
             FCommandLineWrapper* temp = CmdLineProcess;
             if (temp != null)
             {
-                Module1.Reset(temp);
-                Module1.delete(temp);
+                GlobalFunctions.Reset(temp);
+                GlobalFunctions.delete(temp);
                 CmdLineProcess = null;
             }
             // Suppressing here as well as in Dispose() is harmless; a second call changes nothing.

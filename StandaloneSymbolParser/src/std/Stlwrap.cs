@@ -12,7 +12,7 @@ namespace std {
         /// </summary>
         [SpecialName]
         public static void CopyAssign(NativeCopyValue* left, NativeCopyValue* right) {
-            StandaloneSymbolParser.Module1.mz(left, right);
+            StandaloneSymbolParser.GlobalFunctions.CopyAssign(left, right);
         }
     }
     [DebugInfoInPDB, MiscellaneousBits(64)]
@@ -21,7 +21,7 @@ namespace std {
         [SpecialName]
         public static void CopyAssign(NativeCopyValueAlt* left, NativeCopyValueAlt* right) {
             // Same pattern as the type above, with its own native copy helper.
-            StandaloneSymbolParser.Module1.na(left, right);
+            StandaloneSymbolParser.GlobalFunctions.CopyAssign(left, right);
         }
     }
 }

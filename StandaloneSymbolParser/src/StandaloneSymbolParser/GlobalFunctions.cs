@@ -6,15 +6,15 @@ using System.Runtime.InteropServices;
 namespace StandaloneSymbolParser
 {
     /// <summary>
-    /// The module's global functions: copy assignments of the native value types and the
+    /// The global functions of this library: copy assignments of the native value types and the
     /// functions of <see cref="FCommandLineWrapper"/>.
     /// </summary>
-    internal static unsafe class Module1
+    internal static unsafe class GlobalFunctions
     {
         /// <summary>
         /// Copies the right value into the left.
         /// </summary>
-        internal static void mz(std.NativeCopyValue* left, std.NativeCopyValue* right)
+        internal static void CopyAssign(std.NativeCopyValue* left, std.NativeCopyValue* right)
         {
             *left = *right;
         }
@@ -22,7 +22,7 @@ namespace StandaloneSymbolParser
         /// <summary>
         /// Copies the right value into the left.
         /// </summary>
-        internal static void na(std.NativeCopyValueAlt* left, std.NativeCopyValueAlt* right)
+        internal static void CopyAssign(std.NativeCopyValueAlt* left, std.NativeCopyValueAlt* right)
         {
             *left = *right;
         }
