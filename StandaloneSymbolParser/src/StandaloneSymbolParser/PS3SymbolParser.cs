@@ -66,24 +66,22 @@ namespace StandaloneSymbolParser
 
         unsafe void Cleanup()
         {
-            FCommandLineWrapper* temp = CmdLineProcess;
-            if (temp != null)
+            if (CmdLineProcess != null)
             {
                 // Reset runs before delete so the helper is shut down while the wrapper is still
                 // valid.
-                GlobalFunctions.Reset(temp);
-                GlobalFunctions.delete(temp);
+                GlobalFunctions.Reset(CmdLineProcess);
+                GlobalFunctions.delete(CmdLineProcess);
                 CmdLineProcess = null;
             }
         }
 
         unsafe void Destructor()
         {
-            FCommandLineWrapper* temp = CmdLineProcess;
-            if (temp != null)
+            if (CmdLineProcess != null)
             {
-                GlobalFunctions.Reset(temp);
-                GlobalFunctions.delete(temp);
+                GlobalFunctions.Reset(CmdLineProcess);
+                GlobalFunctions.delete(CmdLineProcess);
                 CmdLineProcess = null;
             }
             // Suppressing here as well as in Dispose() is harmless; a second call changes nothing.
@@ -93,10 +91,10 @@ namespace StandaloneSymbolParser
         /// <summary>
         /// Dispose of any resources that the instance of PS3SymbolParser own.
         /// </summary>
-        /// <param name="t">If true, dispose of managed resources.  If false, just dispose of unmanaged resources.</param>
-        protected override void Dispose(bool t)
+        /// <param name="bDisposing">If true, dispose of managed resources.  If false, just dispose of unmanaged resources.</param>
+        protected override void Dispose(bool bDisposing)
         {
-            if (t)
+            if (bDisposing)
             {
                 try
                 {
@@ -106,7 +104,7 @@ namespace StandaloneSymbolParser
                 }
                 finally
                 {
-                    base.Dispose(t);
+                    base.Dispose(bDisposing);
                 }
             }
             else
@@ -118,7 +116,7 @@ namespace StandaloneSymbolParser
                 }
                 finally
                 {
-                    base.Dispose(t);
+                    base.Dispose(bDisposing);
                 }
             }
         }

@@ -21,8 +21,8 @@ namespace StandaloneSymbolParser
         /// <summary>
         /// Dispose of any resources that the instance of SymbolParser own.
         /// </summary>
-        /// <param name="t">If true, dispose of managed resources.  If false, just dispose of unmanaged resources.</param>
-        protected virtual void Dispose(bool t)
+        /// <param name="bDisposing">If true, dispose of managed resources.  If false, just dispose of unmanaged resources.</param>
+        protected virtual void Dispose(bool bDisposing)
         {
         }
 
