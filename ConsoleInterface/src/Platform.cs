@@ -219,7 +219,6 @@ namespace ConsoleInterface
             List<TOCInfo> TOC = new List<TOCInfo>();
             List<string> NotPlatforms = new List<string>();
             List<string> NotLanguages = new List<string>();
-            string PlatStrUpper = Type.ToString();
 
             // Start the timer
             int TimeA = Environment.TickCount;
@@ -232,7 +231,7 @@ namespace ConsoleInterface
                     Tag CurrentTag = KnownPlatforms[i];
 
                     // Don't add the current platform.
-                    if (CurrentTag.Name.Equals(PlatStrUpper, StringComparison.OrdinalIgnoreCase))
+                    if (CurrentTag.Name.Equals(Name, StringComparison.OrdinalIgnoreCase))
                     {
                         continue;
                     }
@@ -963,14 +962,14 @@ namespace ConsoleInterface
                     RemoteSocket.SendString("GETBADCRCS");
 
                     int MismatchedFilesCount = 0;
-                    string Nameee = null;
+                    string MismatchedFile = null;
                     if (RemoteSocket.ReceiveInt32(ref MismatchedFilesCount))
                     {
                         for (int i = 0; i < MismatchedFilesCount; i++)
                         {
-                            if (RemoteSocket.ReceiveString(ref Nameee))
+                            if (RemoteSocket.ReceiveString(ref MismatchedFile))
                             {
-                                CRCMismatchedFiles.Add(Nameee);
+                                CRCMismatchedFiles.Add(MismatchedFile);
                             }
                         }
                     }
@@ -1262,21 +1261,21 @@ namespace ConsoleInterface
 
             // Determine if it starts with a wildcard.
             bool bMatched = false;
-            bool bExactMatchStart = false;
+            bool bStartsWithWildcard = false;
             // An empty first piece means the filter begins with '*', so matching starts at the
             // second piece and the name may have any prefix.
             if (FilterInfo[0].Length == 0)
             {
-                bExactMatchStart = true;
+                bStartsWithWildcard = true;
             }
 
             // Determine if it ends with a wildcard.
-            bool bExactMatchEnd = false;
+            bool bEndsWithWildcard = false;
             // An empty last piece means the filter ends with '*', so any text may follow the last
             // matched piece.
             if (FilterInfo[FilterInfo.Length - 1].Length == 0)
             {
-                bExactMatchEnd = true;
+                bEndsWithWildcard = true;
             }
 
             // Determine our maximum limit.
@@ -1294,7 +1293,7 @@ namespace ConsoleInterface
 
             // Perform the filter.
             int CurrentCount;
-            if (bExactMatchStart)
+            if (bStartsWithWildcard)
             {
                 CurrentCount = 1;
             }
@@ -1340,7 +1339,7 @@ namespace ConsoleInterface
             {
                 // Once every piece is found, the name must end with the last piece, unless the
                 // filter ended with '*'. Its last place is never before the one found.
-                if (bExactMatchEnd || FileName.EndsWith(FilterInfo[MaxFilterInfo - 1], StringComparison.OrdinalIgnoreCase))
+                if (bEndsWithWildcard || FileName.EndsWith(FilterInfo[MaxFilterInfo - 1], StringComparison.OrdinalIgnoreCase))
                 {
                     bMatched = true;
                 }
@@ -1646,7 +1645,7 @@ namespace ConsoleInterface
         }
 
         /// <summary>
-        /// The pointer to the managed console support pointer.
+        /// The native console support object of this platform's module.
         /// </summary>
         private unsafe FConsoleSupport* mConsoleSupport;
 
