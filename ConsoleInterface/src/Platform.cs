@@ -90,13 +90,12 @@ namespace ConsoleInterface
         {
             get
             {
-                FConsoleSupport* Support = mConsoleSupport;
-                if (Support == null)
+                if (mConsoleSupport == null)
                 {
                     throw new InvalidOperationException("Invalid platform!");
                 }
 
-                return Support;
+                return mConsoleSupport;
             }
         }
 
@@ -270,21 +269,19 @@ namespace ConsoleInterface
             }
 
             // Process file groups.
-            SharedSettings LocalSharedSettings = mSharedSettings;
-            if (LocalSharedSettings != null)
+            if (mSharedSettings != null)
             {
-                if (LocalSharedSettings.FileGroups != null)
+                if (mSharedSettings.FileGroups != null)
                 {
-                    ProcessFileGroups(TOC, LocalSharedSettings.FileGroups, BuildSettings, SyncTags, NotPlatforms, NotLanguages, Language);
+                    ProcessFileGroups(TOC, mSharedSettings.FileGroups, BuildSettings, SyncTags, NotPlatforms, NotLanguages, Language);
                 }
             }
 
-            GameSettings LocalGameSettings = BuildSettings.GameOptions;
-            if (LocalGameSettings != null)
+            if (BuildSettings.GameOptions != null)
             {
-                if (LocalGameSettings.FileGroups != null)
+                if (BuildSettings.GameOptions.FileGroups != null)
                 {
-                    ProcessFileGroups(TOC, LocalGameSettings.FileGroups, BuildSettings, SyncTags, NotPlatforms, NotLanguages, Language);
+                    ProcessFileGroups(TOC, BuildSettings.GameOptions.FileGroups, BuildSettings, SyncTags, NotPlatforms, NotLanguages, Language);
                 }
             }
 
@@ -595,17 +592,15 @@ namespace ConsoleInterface
 
                 // Replace any other parameters in the string
                 string PotentialReplacement;
-                KeyValuePair<string, string> VarValuePair;
                 Dictionary<string, string> GenericVars = BuildSettings.GenericVars;
 
                 if (GenericVars != null)
                 {
                     foreach (KeyValuePair<string, string> KeyValue in GenericVars)
                     {
-                        VarValuePair = KeyValue;
-                        PotentialReplacement = String.Format("%{0}%", VarValuePair.Key.ToUpper());
+                        PotentialReplacement = String.Format("%{0}%", KeyValue.Key.ToUpper());
 
-                        Str = Str.Replace(PotentialReplacement, VarValuePair.Value);
+                        Str = Str.Replace(PotentialReplacement, KeyValue.Value);
                     }
                 }
             }
@@ -1073,8 +1068,7 @@ namespace ConsoleInterface
                     return true;
                 }
 
-                DateTime COD = SrcFile.LastWriteTimeUtc;
-                if (DateTime.Compare(DstFile.LastWriteTimeUtc, COD) < 0)
+                if (DateTime.Compare(DstFile.LastWriteTimeUtc, SrcFile.LastWriteTimeUtc) < 0)
                 {
                     return true;
                 }

@@ -94,7 +94,7 @@ namespace ConsoleInterface
 						// Drop any earlier connection so each instance holds at most one socket.
 						mSocket.Close();
 					}
-					(mSocket as IDisposable).Dispose();
+					mSocket.Dispose();
 					mSocket = null;
 				}
 				mSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
@@ -121,7 +121,7 @@ namespace ConsoleInterface
 			{
 				// Blocking send; a short count is reported as failure. It goes through the same queue
 				// as SendBytesAsync, so it cannot overtake chunks still queued there.
-				return (mSocket.EndSend(mSocket.BeginSend(Bytes, 0, Bytes.Length, SocketFlags.None, null, null)) == Bytes.Length ? true : false);
+				return (mSocket.EndSend(mSocket.BeginSend(Bytes, 0, Bytes.Length, SocketFlags.None, null, null)) == Bytes.Length);
 			}
 			return false;
 		}
