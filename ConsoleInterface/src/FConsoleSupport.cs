@@ -10,10 +10,10 @@ namespace ConsoleInterface
 	/// <code>
 	///   0 void Destroy()
 	///   1 int GetNumTargets()
-	///   2 const wchar16* GetTargetName(int TargetIndex)
+	///   2 const char16_t* GetTargetName(int TargetIndex)
 	///   3 bool IsDefaultTarget(int TargetIndex)
-	///   4 bool RebootTarget(const wchar16* TargetName)
-	///   5 bool CopyFileToTarget(const wchar16* TargetName, const wchar16* SourcePath, const wchar16* DestPath, bool bNonInteractive, WriteLineNative Callback)
+	///   4 bool RebootTarget(const char16_t* TargetName)
+	///   5 bool CopyFileToTarget(const char16_t* TargetName, const char16_t* SourcePath, const char16_t* DestPath, bool bNonInteractive, WriteLineNative Callback)
 	/// </code>
 	/// Strings are UTF-16 and bools are one byte. The table has no virtual destructor.
 	/// </summary>
