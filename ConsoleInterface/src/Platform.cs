@@ -10,7 +10,7 @@ namespace ConsoleInterface
     using System.Security.Cryptography;
 
     /// <summary>
-    /// Managed <see cref="Platform"/> object. To work with this class.
+    /// A console platform, loaded from its native support module.
     /// </summary>
     public partial class Platform : IDisposable
     {
